@@ -1,0 +1,9 @@
+namespace BriteRio.Transport;
+
+public sealed class TransportNotReachedException : IOException
+{
+    public TransportNotReachedException(string message, Exception innerException)
+        : base(message, innerException)
+    {
+    }
+}
