@@ -1,7 +1,7 @@
+using System.Buffers;
 using System.Text;
 using System.Text.Json;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 
 namespace BriteRio.Transport;
@@ -74,7 +74,7 @@ public sealed class MqttTransport : ITransport
             if (_mqttClient?.IsConnected == true)
                 await _mqttClient.DisconnectAsync().ConfigureAwait(false);
 
-            var factory = new MqttFactory();
+            var factory = new MqttClientFactory();
             _mqttClient = factory.CreateMqttClient();
 
             var optionsBuilder = new MqttClientOptionsBuilder()
@@ -206,7 +206,7 @@ public sealed class MqttTransport : ITransport
     {
         try
         {
-            var payload = e.ApplicationMessage.PayloadSegment.ToArray();
+            var payload = e.ApplicationMessage.Payload.ToArray();
             if (payload.Length == 0)
                 return Task.CompletedTask;
 

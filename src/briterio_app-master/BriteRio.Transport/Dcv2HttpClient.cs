@@ -320,7 +320,7 @@ namespace BriteRio.Dcv2
         }
         internal static Dcv2Stats ParseStats(JsonElement root) => new(
             RawAssets: ParseUsage(root, "raw_assets"),
-            Sdcard: ParseUsage(root, "sdcard"),
+            SdCard: ParseUsage(root, "sdcard"),
             Unresolved: ParseUnresolved(root));
         private static Dcv2StorageUsage? ParseUsage(JsonElement root, string name)
         {
