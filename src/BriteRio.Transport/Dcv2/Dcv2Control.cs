@@ -64,7 +64,7 @@ public static class Dcv2ScheduleBuilder
             items = items.Select(it => new
             {
                 id = it.Id,
-                duration_sec = it.DurationMs,
+                duration_sec = it.DurationMs / 1000,
                 priority = it.Priority,
                 window = new { start = 0, end = 0 },
                 playback = new { mode = "loop", repeat = 0, interval = 0 }
