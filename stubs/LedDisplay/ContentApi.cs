@@ -19,7 +19,7 @@ public static class ContentApi
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
-        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:80");
         var rawCapacity = builder.Configuration.GetValue("raw-assets-kb", 65536L) * 1024;
         var sdCapacity = builder.Configuration.GetValue("sdcard-kb", 1048576L) * 1024;
