@@ -73,7 +73,7 @@ public class SerialTransportTests
     public async Task Serial_NoPortName_OrNoSuchPort()
     {
         using var transport = new SerialTransport();
-        await Assert.ThrowsAnyAsync<ArgumentException>(() => transport.ConnectAsync(new ConnectionInfo()));
+        await Assert.ThrowsAsync<ArgumentException>(() => transport.ConnectAsync(new ConnectionInfo()));
 
         await transport.ConnectAsync(new ConnectionInfo { PortName = "/dev/no-such-tty" });
         await Assert.ThrowsAsync<TransportNotReachedException>(() =>
