@@ -87,6 +87,7 @@ public sealed class SerialTransport : ITransport
             }
             _port?.Dispose();
             _port = null;
+            _connectionInfo = null;
         }
         finally
         {
@@ -219,7 +220,7 @@ public sealed class SerialTransport : ITransport
         var frameStart = -1;
         for (var i = frameEnd - 3; i >= 0; i--)
         {
-            if (buffer[i] == 0x10 && buffer[i + 1] == 0x02)
+            if (buffer[i] == 0x10 && buffer[i + 1] == 0x02 && (i == 0 || buffer[i - 1] != 0x10))
             {
                 frameStart = i;
                 break;

@@ -55,7 +55,7 @@ public class SerialTransportTests
     public async Task Serial_ReturnsOnlyTheLastCompleteFrame(bool keepOpen)
     {
         using var pty = new PtyPair();
-        byte[] dleReply = [0x10, 0x02, 0x06, 0x10, 0x10, 0x01, 0x10, 0x03];
+        byte[] dleReply = [0x10, 0x02, 0x06, 0x10, 0x10, 0x02, 0x10, 0x03];
         // stray bytes, an older frame, then the reply
         var display = pty.AnswerAsync("~\r\n![0000!]![0001OK!]"u8.ToArray(), [0x7E, 0x10, 0x02, 0x07, 0x10, 0x03, .. dleReply]);
 
@@ -67,6 +67,20 @@ public class SerialTransportTests
 
         Assert.Equal("![0001OK!]", Encoding.ASCII.GetString(ascii));
         Assert.Equal(dleReply, dle);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Serial_AfterDisconnect_IsNotConnectedAndDoesNotReopen(bool keepOpen)
+    {
+        using var pty = new PtyPair();
+        using var transport = new SerialTransport();
+        await transport.ConnectAsync(new ConnectionInfo { PortName = pty.TransportEnd, KeepOpen = keepOpen });
+        await transport.DisconnectAsync();
+
+        Assert.False(transport.IsConnected);
+        await Assert.ThrowsAsync<TransportNotReachedException>(() => transport.SendAsync("![0001!]"u8.ToArray()));
     }
 
     [Fact]
