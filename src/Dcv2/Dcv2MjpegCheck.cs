@@ -51,19 +51,19 @@ namespace BriteRio.Dcv2
 
                 if (isSOF)
                 {
-                    int compCount = offset + 4 + 5;
-                    if (compCount >= data.Length)
+                    int compCountIndex = offset + 4 + 5;
+                    if (compCountIndex >= data.Length)
                     {
                         return Chroma.Indeterminate;
                     }
 
-                    byte nComp = data[compCount];
+                    byte nComp = data[compCountIndex];
                     if (nComp < 1)
                     {
                         return Chroma.Indeterminate;
                     }
 
-                    int hvIndex = compCount + 1 + 1;
+                    int hvIndex = compCountIndex + 1 + 1;
                     if (hvIndex >= data.Length)
                     {
                         return Chroma.Indeterminate;

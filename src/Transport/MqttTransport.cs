@@ -44,7 +44,7 @@ public sealed class MqttTransport : ITransport
     /// 요청 메시지를 발행(publish)할 Topic.
     /// 기본값: <c>/db_msg</c>.
     /// </summary>
-    public string CurrentPublishTopic { get; set; } = "/db_msg";
+    public string CurrentPublishTopic { get; set; } = MqttTopics.Message;
 
     #endregion
 
@@ -240,9 +240,9 @@ public sealed class MqttTransport : ITransport
         var isBinary = data.Length >= 2 && data[0] == 0x10 && data[1] == 0x02;
         var dict = new Dictionary<string, string>();
         if (isBinary)
-            dict["db_hex"] = Convert.ToHexString(data);
+            dict[MqttJsonKeys.Hex] = Convert.ToHexString(data);
         else
-            dict["db_asc"] = Encoding.UTF8.GetString(data);
+            dict[MqttJsonKeys.Ascii] = Encoding.UTF8.GetString(data);
         return Encoding.UTF8.GetBytes(JsonSerializer.Serialize(dict));
     }
 
@@ -251,9 +251,9 @@ public sealed class MqttTransport : ITransport
         var dict = JsonSerializer.Deserialize<Dictionary<string, string>>(Encoding.UTF8.GetString(payload));
         if (dict is null)
             return [];
-        if (dict.TryGetValue("db_hex", out var hex))
+        if (dict.TryGetValue(MqttJsonKeys.Hex, out var hex))
             return Convert.FromHexString(hex);
-        if (dict.TryGetValue("db_asc", out var asc))
+        if (dict.TryGetValue(MqttJsonKeys.Ascii, out var asc))
             return Encoding.UTF8.GetBytes(asc);
         return [];
     }
