@@ -242,7 +242,7 @@ namespace BriteRio.Dcv2
         private static int? ReadRetryAfterSeconds(HttpResponseMessage resp)
         {
             var value = resp.Headers.RetryAfter?.Delta;
-            return value.HasValue ? (int)value.Value.TotalSeconds : (int?)null;
+            return value.HasValue ? (int)value.Value.TotalSeconds : null;
         }
         private static Uri BuildUri(string host, string path)
         {

@@ -1,5 +1,3 @@
-using BriteRio.Dcv2;
-
 namespace BriteRio.Dcv2;
 
 /// <summary>

@@ -71,8 +71,6 @@ public sealed class BluetoothTransport : ITransport
         {
             _lock.Release();
         }
-
-        await Task.CompletedTask;
     }
 
     /// <inheritdoc />
@@ -93,8 +91,6 @@ public sealed class BluetoothTransport : ITransport
         {
             _lock.Release();
         }
-
-        await Task.CompletedTask;
     }
 
     #endregion

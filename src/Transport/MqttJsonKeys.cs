@@ -1,5 +1,3 @@
-using Belvario.LedProtocol;
-
 namespace BriteRio.Transport;
 
 /// <summary>

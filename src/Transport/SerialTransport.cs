@@ -51,7 +51,6 @@ public sealed class SerialTransport : ITransport
         {
             _portLock.Release();
         }
-        await Task.CompletedTask;
     }
 
     public async Task DisconnectAsync()

@@ -53,7 +53,7 @@ public sealed class TcpClientTransport : ITransport
                 }
             }
 
-            throw new TransportNotReachedException($"연결 실패", lastEx!);
+            throw new TransportNotReachedException("연결 실패", lastEx!);
         }
         finally
         {
@@ -210,7 +210,7 @@ public sealed class TcpClientTransport : ITransport
             }
         }
 
-        throw new TransportNotReachedException($"재연결 실패", lastEx ?? new IOException("재연결 실패"));
+        throw new TransportNotReachedException("재연결 실패", lastEx ?? new IOException("재연결 실패"));
     }
 
     private Task CloseInternalAsync()

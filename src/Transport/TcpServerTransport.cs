@@ -31,8 +31,7 @@ public sealed class TcpServerTransport : ITransport
 
             using var acceptCts = CancellationTokenSource.CreateLinkedTokenSource(_listenerCts.Token);
             acceptCts.CancelAfter(TimeSpan.FromMilliseconds(info.ResponseLatencyMs * 10));
-            var acceptedClient = await _listener.AcceptTcpClientAsync(acceptCts.Token).ConfigureAwait(false);
-            _client = acceptedClient;
+            _client = await _listener.AcceptTcpClientAsync(acceptCts.Token).ConfigureAwait(false);
             _stream = _client.GetStream();
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
@@ -174,8 +173,7 @@ public sealed class TcpServerTransport : ITransport
 
         using var acceptCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         acceptCts.CancelAfter(TimeSpan.FromMilliseconds(_connectionInfo?.ResponseLatencyMs ?? 5000));
-        var acceptedClient = await _listener.AcceptTcpClientAsync(acceptCts.Token).ConfigureAwait(false);
-        _client = acceptedClient;
+        _client = await _listener.AcceptTcpClientAsync(acceptCts.Token).ConfigureAwait(false);
         _stream = _client.GetStream();
     }
 

@@ -1,5 +1,3 @@
-using BriteRio.Transport;
-
 namespace BriteRio.Transport;
 
 public class TransportRegistry : IDisposable
