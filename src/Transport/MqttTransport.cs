@@ -73,6 +73,7 @@ public sealed class MqttTransport : ITransport
 
             if (_mqttClient?.IsConnected == true)
                 await _mqttClient.DisconnectAsync().ConfigureAwait(false);
+            _mqttClient?.Dispose();
 
             var factory = new MqttClientFactory();
             _mqttClient = factory.CreateMqttClient();
